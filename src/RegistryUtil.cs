@@ -155,7 +155,7 @@ namespace GDocsOpen_RegistryOperations
                 RegistryKey Reg2a = null;
                 try
                 {
-                    Reg2a = Reg2.OpenSubKey("UserChoice");
+                    Reg2a = Reg2.OpenSubKey("UserChoice", true);
                     if (Reg2a != null)
                     {
                         // Throws if UserChoice has no Progid value, which sends control to the
@@ -204,9 +204,7 @@ namespace GDocsOpen_RegistryOperations
                     .OpenSubKey("Explorer").OpenSubKey("FileExts").OpenSubKey(key);
                 if (Reg2 != null)
                 {
-                    // Opened without write access, so writing the restored Progid here raises an
-                    // error and ends up in the wrapper exception.
-                    RegistryKey Reg2a = Reg2.OpenSubKey("UserChoice");
+                    RegistryKey Reg2a = Reg2.OpenSubKey("UserChoice", true);
                     if (Reg2a != null)
                     {
                         backupRootKey = Reg2a.GetValue("GDO.backup") as string;

@@ -13,6 +13,8 @@ namespace GDocsOpen_RegistryOperations.Tests
     /// </summary>
     public class RegistryOperationsTests : IDisposable
     {
+        private const string FileExts = @"software\microsoft\windows\currentversion\explorer\fileexts\";
+
         /// <summary>
         /// The extensions that stubs/registry seeds, with their handlers.
         /// </summary>
@@ -122,6 +124,18 @@ namespace GDocsOpen_RegistryOperations.Tests
             Assert.Equal("Word.Document.8", ClassValue(".doc", ""));
         }
 
+        [Fact]
+        public void UserChoiceIsRedirectedAndPutBack()
+        {
+            Run("+w");
+            Assert.Equal("GDO.txt", UserValue(FileExts + @".txt\UserChoice", "Progid"));
+            Assert.Equal("txtfile", UserValue(FileExts + @".txt\UserChoice", "GDO.backup"));
+
+            Run("-w");
+            Assert.Equal("txtfile", UserValue(FileExts + @".txt\UserChoice", "Progid"));
+            Assert.Null(UserValue(FileExts + @".txt\UserChoice", "GDO.backup"));
+        }
+
         /// <summary>
         /// Starts the helper as a user does, with no display so that an error box fails the run.
         /// </summary>
@@ -147,6 +161,11 @@ namespace GDocsOpen_RegistryOperations.Tests
         private string ClassValue(string key, string name)
         {
             return Value(Path.Combine(_root, "machine", "ClassesRoot"), key, name);
+        }
+
+        private string UserValue(string key, string name)
+        {
+            return Value(Path.Combine(_root, "home", ".mono", "registry", "CurrentUser"), key, name);
         }
 
         /// <summary>
