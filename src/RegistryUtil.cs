@@ -110,15 +110,14 @@ namespace GDocsOpen_RegistryOperations
                 subKey2.SetValue("", "Open", RegistryValueKind.String);
 
                 RegistryKey subKey3 = subKey2.CreateSubKey("command");
-                // The quoted %1 keeps file paths with spaces together as one argument to the
-                // opener.
-                subKey3.SetValue("", GetApplicationName() + " \"%1\"", RegistryValueKind.String);
+                // The opener's path and %1 are quoted, so paths with spaces stay whole.
+                subKey3.SetValue("", "\"" + GetApplicationName() + "\" \"%1\"", RegistryValueKind.String);
 
                 //Add OpenWithGDO shell/open
                 subKey2 = subKey1.CreateSubKey("OpenWithGDO");
 
                 subKey3 = subKey2.CreateSubKey("command");
-                subKey3.SetValue("", GetApplicationName() + " \"%1\"", RegistryValueKind.String);
+                subKey3.SetValue("", "\"" + GetApplicationName() + "\" \"%1\"", RegistryValueKind.String);
             }
         }
 

@@ -56,7 +56,7 @@ namespace GDocsOpen_RegistryOperations.Tests
 
             Run();
 
-            string opener = Path.Combine(_exeDir, "GDocsOpen.exe") + " \"%1\"";
+            string opener = "\"" + Path.Combine(_exeDir, "GDocsOpen.exe") + "\" \"%1\"";
             string[] keys = { "doc", "docx", "txt", "rtf", "odt", "sxw", "xls", "xlsx", "ods", "csv", "tsv", "tsb", "ppt", "pps" };
             for (int i = 0; i < keys.Length; i++)
             {
