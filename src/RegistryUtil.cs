@@ -99,25 +99,25 @@ namespace GDocsOpen_RegistryOperations
                 reg.SetValue("", GetFileDescriptionFromType(rootKey), RegistryValueKind.String);
 
                 //Add icon
-                RegistryKey subkey = reg.CreateSubKey("DefaultIcon");
-                subkey.SetValue("", GetIconName(rootKey), RegistryValueKind.String);
+                RegistryKey iconKey = reg.CreateSubKey("DefaultIcon");
+                iconKey.SetValue("", GetIconName(rootKey), RegistryValueKind.String);
 
                 //Add shell/open
-                RegistryKey subKey1 = reg.CreateSubKey("shell");
-                subKey1.SetValue("", "Open", RegistryValueKind.String);
+                RegistryKey shellKey = reg.CreateSubKey("shell");
+                shellKey.SetValue("", "Open", RegistryValueKind.String);
 
-                RegistryKey subKey2 = subKey1.CreateSubKey("Open");
-                subKey2.SetValue("", "Open", RegistryValueKind.String);
+                RegistryKey verbKey = shellKey.CreateSubKey("Open");
+                verbKey.SetValue("", "Open", RegistryValueKind.String);
 
-                RegistryKey subKey3 = subKey2.CreateSubKey("command");
+                RegistryKey commandKey = verbKey.CreateSubKey("command");
                 // The opener's path and %1 are quoted, so paths with spaces stay whole.
-                subKey3.SetValue("", "\"" + GetApplicationName() + "\" \"%1\"", RegistryValueKind.String);
+                commandKey.SetValue("", "\"" + GetApplicationName() + "\" \"%1\"", RegistryValueKind.String);
 
                 //Add OpenWithGDO shell/open
-                subKey2 = subKey1.CreateSubKey("OpenWithGDO");
+                verbKey = shellKey.CreateSubKey("OpenWithGDO");
 
-                subKey3 = subKey2.CreateSubKey("command");
-                subKey3.SetValue("", "\"" + GetApplicationName() + "\" \"%1\"", RegistryValueKind.String);
+                commandKey = verbKey.CreateSubKey("command");
+                commandKey.SetValue("", "\"" + GetApplicationName() + "\" \"%1\"", RegistryValueKind.String);
             }
         }
 
