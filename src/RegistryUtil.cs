@@ -148,29 +148,29 @@ namespace GDocsOpen_RegistryOperations
 
             // Explorer's UserChoice overrides the class default for the current user, so it has to
             // be redirected too.
-            RegistryKey Reg2 = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + key, true);
-            if (Reg2 != null)
+            RegistryKey fileExtKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + key, true);
+            if (fileExtKey != null)
             {
-                RegistryKey Reg2a = null;
+                RegistryKey userChoiceKey = null;
                 try
                 {
-                    Reg2a = Reg2.OpenSubKey("UserChoice", true);
-                    if (Reg2a != null)
+                    userChoiceKey = fileExtKey.OpenSubKey("UserChoice", true);
+                    if (userChoiceKey != null)
                     {
                         // Throws if UserChoice has no Progid value, which sends control to the
                         // catch.
-                        string Progid = Reg2a.GetValue("Progid").ToString();
-                        if (Progid != rootKey)
+                        string progId = userChoiceKey.GetValue("Progid").ToString();
+                        if (progId != rootKey)
                         {
-                            Reg2a.SetValue("GDO.backup", Progid, RegistryValueKind.String);
-                            Reg2a.SetValue("Progid", rootKey, RegistryValueKind.String);
+                            userChoiceKey.SetValue("GDO.backup", progId, RegistryValueKind.String);
+                            userChoiceKey.SetValue("Progid", rootKey, RegistryValueKind.String);
                         }
                     }
                 }
                 catch (Exception)
                 {
-                    if (Reg2a != null)
-                        Reg2.DeleteSubKey("UserChoice");
+                    if (userChoiceKey != null)
+                        fileExtKey.DeleteSubKey("UserChoice");
                 }
             }
         }
@@ -199,18 +199,18 @@ namespace GDocsOpen_RegistryOperations
 
                 // Each step assumes its parent key exists; a missing intermediate key throws and
                 // is reported through the wrapper exception.
-                RegistryKey Reg2 = Registry.CurrentUser.OpenSubKey("Software", true).OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion")
+                RegistryKey fileExtKey = Registry.CurrentUser.OpenSubKey("Software", true).OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion")
                     .OpenSubKey("Explorer").OpenSubKey("FileExts").OpenSubKey(key);
-                if (Reg2 != null)
+                if (fileExtKey != null)
                 {
-                    RegistryKey Reg2a = Reg2.OpenSubKey("UserChoice", true);
-                    if (Reg2a != null)
+                    RegistryKey userChoiceKey = fileExtKey.OpenSubKey("UserChoice", true);
+                    if (userChoiceKey != null)
                     {
-                        backupRootKey = Reg2a.GetValue("GDO.backup") as string;
+                        backupRootKey = userChoiceKey.GetValue("GDO.backup") as string;
                         if (backupRootKey != null)
                         {
-                            Reg2a.SetValue("Progid", backupRootKey);
-                            Reg2a.DeleteValue("GDO.backup");
+                            userChoiceKey.SetValue("Progid", backupRootKey);
+                            userChoiceKey.DeleteValue("GDO.backup");
                         }
                     }
                 }
